@@ -1,0 +1,8 @@
+namespace Torritix.Remediation.Agent.Common.Interfaces
+{
+    public enum PathSymlinkJunctionReturn
+    {
+        NoError,
+        SymlinkJunctionFound
+    }
+}
