@@ -33,12 +33,11 @@ namespace Torritix.Remediation.Agent
                 // change lands on the real folder.
                 new FileUtility().CreateOrSetDirectoryAdminAndSystemOnlyAccess(appDataPath);
 
-                Assembly? thisAssembly = Assembly.GetExecutingAssembly();
                 string serviceName = "TorritixRemediation";
                 var config = new UnifiedAgentConfigWindows(new Guid("{DF8A6A6B-A0A1-4B52-AA34-6AA501B205FA}"), new Guid("{EFDE7149-5963-43C7-89F5-20D70D75173C}"))
                 {
                     ProductName = productName,
-                    ProductVersion = FileVersionInfo.GetVersionInfo(thisAssembly.Location).FileVersion,
+                    ProductVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion,
                     ServiceName = serviceName,
                     ValidCertificateHashes = SecurityInfo.ValidHashes,
                     StopAgentOnShutdown = true,
