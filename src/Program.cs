@@ -41,9 +41,9 @@ namespace Torritix.Remediation.Agent
                     ServiceName = serviceName,
                     ValidCertificateHashes = SecurityInfo.ValidHashes,
                     StopAgentOnShutdown = true,
-                    LogFileScheme = Client.Framework.Common.LogFile.RolloverScheme.TimeOfDaySize,
-                    FailureRecoveryAction = Client.Framework.Common.FailureAction.RestartService,
-                    UserProcessLogFileScheme = Client.Framework.Common.LogFile.RolloverScheme.TimeOfDaySize,
+                    LogFileScheme = LogFile.RolloverScheme.TimeOfDaySize,
+                    FailureRecoveryAction = FailureAction.RestartService,
+                    UserProcessLogFileScheme = LogFile.RolloverScheme.TimeOfDaySize,
                     NumberSecondsToWaitForUserProcessExit = 1,
                     LogPrefixName = serviceName
                 };
