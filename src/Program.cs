@@ -18,7 +18,7 @@ namespace Torritix.Remediation.Agent
         {
             // Any command-line argument skips the whole startup, so the process then exits at once
             // without checking, securing or running anything.
-            if (!(args.Length > 0))
+            if (args.Length == 0)
             {
                 string appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", productName);
 
